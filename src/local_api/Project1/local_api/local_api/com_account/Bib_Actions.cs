@@ -246,6 +246,7 @@ namespace local_api
                     xmlmarc = xmlmarc.TrimEnd("\n".ToCharArray());
                     xmlmarc = xmlmarc + "\n=901  \\$ame" + id;
                     xmlmarc = xmlmarc.Replace("\n", Environment.NewLine);
+                    data.Close();
 
                     return xmlmarc;
                 }
@@ -346,7 +347,7 @@ namespace local_api
                     {
                         if (!string.IsNullOrEmpty((string)al[0]))
                         {
-                            return UpdateRecord(rec, (string)al[0]);
+                            return UpdateRecord(rec, GetRecordId((string)al[0], "901", "a"));
                         }
 
                         return UpdateRecord(rec, "");
@@ -722,6 +723,22 @@ namespace local_api
 
         public string GetRecordId(string xml, string field, string subfield)
         {
+            foreach (string line in xml.Split("\n".ToCharArray()))
+            {
+                if (line.StartsWith("=" + field))
+                {
+                    string[] parts = line.TrimEnd("\r".ToCharArray()).Split("$".ToCharArray());
+                    for (int i = 1; i < parts.Length; i++)
+                    {
+                        if (parts[i].StartsWith(subfield))
+                        {
+                            string value = parts[i].Substring(subfield.Length);
+                            return value.StartsWith("me") ? value.Substring(2) : value;
+                        }
+                    }
+                    return "";
+                }
+            }
             return "";
         }
 
