@@ -30,6 +30,7 @@ namespace local_api.Tests
         public RecordTests()
         {
             pbib.Database_Host = pdatabase_path;
+            pbib.API_KEY = "key";
         }
 
         public void Dispose()
@@ -64,6 +65,7 @@ namespace local_api.Tests
 
             Assert.Contains(search, record);
             Assert.Equal(id, pbib.GetRecordId(record, "901", "a"));
+            Assert.Equal("key", pbib.API_KEY);
         }
 
         [Fact]
@@ -95,13 +97,14 @@ namespace local_api.Tests
         {
             CreateWithRecords();
             string record = FindOne("ocm111", 4);
-            string changed = record.Replace("The C programming language", "The D programming language") + "\n\n";
+            string changed = record.Replace("The C programming language", "The D programming language");
 
             Assert.True(pbib.UpdateRecord(changed, pbib.GetRecordId(record, "901", "a")), pbib.Error_Message);
 
             Assert.Equal("1", pbib.GetRecordId(FindOne("The D programming", 0), "901", "a"));
             Assert.Equal("", FindOne("The C programming", 0));
             Assert.Equal("", FindOne("The C programming", 3));
+            Assert.Equal("1", pbib.GetRecordId(FindOne("The D programming", 3), "901", "a"));
             Assert.Equal(2, pbib.Search("=LDR", 3).Count);
         }
 
@@ -120,6 +123,18 @@ namespace local_api.Tests
             Assert.True(pbib.UpdateRecord(unknown, "", false, "ocm333"), pbib.Error_Message);
             Assert.Equal("3", pbib.GetRecordId(FindOne("ocm333", 4), "901", "a"));
             Assert.Equal(3, pbib.Search("=LDR", 3).Count);
+        }
+
+        [Fact]
+        public void CreateRecordWithAMalformedLineFailsStoresNothingAndLeavesLaterCallsWorking()
+        {
+            CreateWithRecords();
+
+            Assert.False(pbib.CreateRecord("=LDR  00000nam  2200000 a 4500\n=001  ocm333\n=24\n\n"));
+
+            Assert.Equal("", FindOne("ocm333", 4));
+            Assert.True(pbib.CreateRecord(Records), pbib.Error_Message);
+            Assert.Equal(4, pbib.Search("=LDR", 3).Count);
         }
 
         [Fact]

@@ -15,6 +15,7 @@ namespace local_api
         private String p_host = "";
         private String papikey = "";
         private String pdatabase_host = "";
+        private String pdebug_info = "";
         private String ptitle_field = "245$a";
         private String pauthor_field = "1xx$a";
         private String pisbn_field = "020$a";
@@ -54,7 +55,7 @@ namespace local_api
         {
             get
             {
-                return "";
+                return pdebug_info;
             }
         }
 
@@ -264,6 +265,7 @@ namespace local_api
             gconn.Open();
 
             ArrayList jresults = new ArrayList();
+            this.pdebug_info = "";
 
             try
             {
@@ -298,7 +300,7 @@ namespace local_api
                 {
                     while (reader.Read())
                     {
-                        this.API_KEY = this.API_KEY + reader.GetValue(0) + "\n";
+                        this.pdebug_info = this.pdebug_info + reader.GetValue(0) + "\n";
                         string xmlmarc = GetRecord(gconn, reader.GetValue(0).ToString());
                         if (xmlmarc.Trim().Length > 0)
                         {
@@ -313,7 +315,7 @@ namespace local_api
                 this.Error_Message = e.ToString();
                 gconn.Close();
             }
-            this.API_KEY = this.API_KEY + "TARRAY COUNT: " + jresults.Count;
+            this.pdebug_info = this.pdebug_info + "TARRAY COUNT: " + jresults.Count;
             if (jresults.Count > 0)
             {
                 return jresults;
@@ -364,6 +366,10 @@ namespace local_api
             catch (Exception e)
             {
                 this.Error_Message = e.ToString();
+                if (gconn != null)
+                {
+                    gconn.Close();
+                }
                 return false;
             }
         }
@@ -417,282 +423,290 @@ namespace local_api
             gconn.Open();
             SQLiteTransaction transaction;
             transaction = gconn.BeginTransaction();
-            SQLiteCommand mycommand = gconn.CreateCommand();
-            SQLiteCommand mycommandF0 = gconn.CreateCommand();
-            mycommandF0.CommandText = "INSERT INTO T0xx ( cid, fid, field, ind1, ind2, subfield, field_data ) VALUES (@cid, @fid, @field,@ind1, @ind2, @subfield, @field_data )";
-            mycommandF0.Prepare();
-            mycommandF0.Parameters.AddWithValue("@cid", 0);
-            mycommandF0.Parameters.AddWithValue("@fid", 0);
-            mycommandF0.Parameters.AddWithValue("@field", "");
-            mycommandF0.Parameters.AddWithValue("@ind1", "");
-            mycommandF0.Parameters.AddWithValue("@ind2", "");
-            mycommandF0.Parameters.AddWithValue("@subfield", "");
-            mycommandF0.Parameters.AddWithValue("@field_data", "");
-
-            SQLiteCommand mycommandF1 = gconn.CreateCommand();
-            mycommandF1.CommandText = "INSERT INTO T1xx ( cid, fid, field, ind1, ind2, subfield, field_data ) VALUES (@cid, @fid, @field,@ind1, @ind2, @subfield, @field_data )";
-            mycommandF1.Prepare();
-            mycommandF1.Parameters.AddWithValue("@cid", 0);
-            mycommandF1.Parameters.AddWithValue("@fid", 0);
-            mycommandF1.Parameters.AddWithValue("@field", "");
-            mycommandF1.Parameters.AddWithValue("@ind1", "");
-            mycommandF1.Parameters.AddWithValue("@ind2", "");
-            mycommandF1.Parameters.AddWithValue("@subfield", "");
-            mycommandF1.Parameters.AddWithValue("@field_data", "");
-
-            SQLiteCommand mycommandF2 = gconn.CreateCommand();
-            mycommandF2.CommandText = "INSERT INTO T2xx ( cid, fid, field, ind1, ind2, subfield, field_data ) VALUES (@cid, @fid, @field,@ind1, @ind2, @subfield, @field_data )";
-            mycommandF2.Prepare();
-            mycommandF2.Parameters.AddWithValue("@cid", 0);
-            mycommandF2.Parameters.AddWithValue("@fid", 0);
-            mycommandF2.Parameters.AddWithValue("@field", "");
-            mycommandF2.Parameters.AddWithValue("@ind1", "");
-            mycommandF2.Parameters.AddWithValue("@ind2", "");
-            mycommandF2.Parameters.AddWithValue("@subfield", "");
-            mycommandF2.Parameters.AddWithValue("@field_data", "");
-
-            SQLiteCommand mycommandF3 = gconn.CreateCommand();
-            mycommandF3.CommandText = "INSERT INTO T3xx ( cid, fid, field, ind1, ind2, subfield, field_data ) VALUES (@cid, @fid, @field,@ind1, @ind2, @subfield, @field_data )";
-            mycommandF3.Prepare();
-            mycommandF3.Parameters.AddWithValue("@cid", 0);
-            mycommandF3.Parameters.AddWithValue("@fid", 0);
-            mycommandF3.Parameters.AddWithValue("@field", "");
-            mycommandF3.Parameters.AddWithValue("@ind1", "");
-            mycommandF3.Parameters.AddWithValue("@ind2", "");
-            mycommandF3.Parameters.AddWithValue("@subfield", "");
-            mycommandF3.Parameters.AddWithValue("@field_data", "");
-
-            SQLiteCommand mycommandF4 = gconn.CreateCommand();
-            mycommandF4.CommandText = "INSERT INTO T4xx ( cid, fid, field, ind1, ind2, subfield, field_data ) VALUES (@cid, @fid, @field,@ind1, @ind2, @subfield, @field_data )";
-            mycommandF4.Prepare();
-            mycommandF4.Parameters.AddWithValue("@cid", 0);
-            mycommandF4.Parameters.AddWithValue("@fid", 0);
-            mycommandF4.Parameters.AddWithValue("@field", "");
-            mycommandF4.Parameters.AddWithValue("@ind1", "");
-            mycommandF4.Parameters.AddWithValue("@ind2", "");
-            mycommandF4.Parameters.AddWithValue("@subfield", "");
-            mycommandF4.Parameters.AddWithValue("@field_data", "");
-
-            SQLiteCommand mycommandF5 = gconn.CreateCommand();
-            mycommandF5.CommandText = "INSERT INTO T5xx ( cid,fid,  field, ind1, ind2, subfield, field_data ) VALUES (@cid, @fid, @field,@ind1, @ind2, @subfield, @field_data )";
-            mycommandF5.Prepare();
-            mycommandF5.Parameters.AddWithValue("@cid", 0);
-            mycommandF5.Parameters.AddWithValue("@fid", 0);
-            mycommandF5.Parameters.AddWithValue("@field", "");
-            mycommandF5.Parameters.AddWithValue("@ind1", "");
-            mycommandF5.Parameters.AddWithValue("@ind2", "");
-            mycommandF5.Parameters.AddWithValue("@subfield", "");
-            mycommandF5.Parameters.AddWithValue("@field_data", "");
-
-            SQLiteCommand mycommandF6 = gconn.CreateCommand();
-            mycommandF6.CommandText = "INSERT INTO T6xx ( cid, fid, field, ind1, ind2, subfield, field_data ) VALUES (@cid, @fid, @field,@ind1, @ind2, @subfield, @field_data )";
-            mycommandF6.Prepare();
-            mycommandF6.Parameters.AddWithValue("@cid", 0);
-            mycommandF6.Parameters.AddWithValue("@fid", 0);
-            mycommandF6.Parameters.AddWithValue("@field", "");
-            mycommandF6.Parameters.AddWithValue("@ind1", "");
-            mycommandF6.Parameters.AddWithValue("@ind2", "");
-            mycommandF6.Parameters.AddWithValue("@subfield", "");
-            mycommandF6.Parameters.AddWithValue("@field_data", "");
-
-            SQLiteCommand mycommandF7 = gconn.CreateCommand();
-            mycommandF7.CommandText = "INSERT INTO T7xx ( cid,fid, field, ind1, ind2, subfield, field_data ) VALUES (@cid, @fid, @field,@ind1, @ind2, @subfield, @field_data )";
-            mycommandF7.Prepare();
-            mycommandF7.Parameters.AddWithValue("@cid", 0);
-            mycommandF7.Parameters.AddWithValue("@fid", 0);
-            mycommandF7.Parameters.AddWithValue("@field", "");
-            mycommandF7.Parameters.AddWithValue("@ind1", "");
-            mycommandF7.Parameters.AddWithValue("@ind2", "");
-            mycommandF7.Parameters.AddWithValue("@subfield", "");
-            mycommandF7.Parameters.AddWithValue("@field_data", "");
-
-            SQLiteCommand mycommandF8 = gconn.CreateCommand();
-            mycommandF8.CommandText = "INSERT INTO T8xx ( cid,fid, field, ind1, ind2, subfield, field_data ) VALUES (@cid, @fid, @field,@ind1, @ind2, @subfield, @field_data )";
-            mycommandF8.Prepare();
-            mycommandF8.Parameters.AddWithValue("@cid", 0);
-            mycommandF8.Parameters.AddWithValue("@fid", 0);
-            mycommandF8.Parameters.AddWithValue("@field", "");
-            mycommandF8.Parameters.AddWithValue("@ind1", "");
-            mycommandF8.Parameters.AddWithValue("@ind2", "");
-            mycommandF8.Parameters.AddWithValue("@subfield", "");
-            mycommandF8.Parameters.AddWithValue("@field_data", "");
-
-            SQLiteCommand mycommandF9 = gconn.CreateCommand();
-            mycommandF9.CommandText = "INSERT INTO T9xx ( cid,fid, field, ind1, ind2, subfield, field_data ) VALUES (@cid, @fid, @field,@ind1, @ind2, @subfield, @field_data )";
-            mycommandF9.Prepare();
-            mycommandF9.Parameters.AddWithValue("@cid", 0);
-            mycommandF9.Parameters.AddWithValue("@fid", 0);
-            mycommandF9.Parameters.AddWithValue("@field", "");
-            mycommandF9.Parameters.AddWithValue("@ind1", "");
-            mycommandF9.Parameters.AddWithValue("@ind2", "");
-            mycommandF9.Parameters.AddWithValue("@subfield", "");
-            mycommandF9.Parameters.AddWithValue("@field_data", "");
-
-            SQLiteCommand mainCommand0 = gconn.CreateCommand();
-            mainCommand0.CommandText = "INSERT INTO MARC_DB (title, marc) VALUES (@title, @marc)";
-            mainCommand0.Prepare();
-            mainCommand0.Parameters.AddWithValue("@title", "");
-            mainCommand0.Parameters.AddWithValue("@marc", "");
-
-            SQLiteCommand mainCommand = gconn.CreateCommand();
-            mainCommand.CommandText = "UPDATE MARC_DB SET title=@title, marc=@marc where id=@id";
-            mainCommand.Prepare();
-            mainCommand.Parameters.AddWithValue("@title", "");
-            mainCommand.Parameters.AddWithValue("@marc", "");
-            mainCommand.Parameters.AddWithValue("@id", 0);
-
-            parts = rec.Split("\n".ToCharArray());
-            foreach (string part in parts)
+            try
             {
-                str = part;
-                if (str.Trim().Length > 0)
+                SQLiteCommand mycommand = gconn.CreateCommand();
+                SQLiteCommand mycommandF0 = gconn.CreateCommand();
+                mycommandF0.CommandText = "INSERT INTO T0xx ( cid, fid, field, ind1, ind2, subfield, field_data ) VALUES (@cid, @fid, @field,@ind1, @ind2, @subfield, @field_data )";
+                mycommandF0.Prepare();
+                mycommandF0.Parameters.AddWithValue("@cid", 0);
+                mycommandF0.Parameters.AddWithValue("@fid", 0);
+                mycommandF0.Parameters.AddWithValue("@field", "");
+                mycommandF0.Parameters.AddWithValue("@ind1", "");
+                mycommandF0.Parameters.AddWithValue("@ind2", "");
+                mycommandF0.Parameters.AddWithValue("@subfield", "");
+                mycommandF0.Parameters.AddWithValue("@field_data", "");
+
+                SQLiteCommand mycommandF1 = gconn.CreateCommand();
+                mycommandF1.CommandText = "INSERT INTO T1xx ( cid, fid, field, ind1, ind2, subfield, field_data ) VALUES (@cid, @fid, @field,@ind1, @ind2, @subfield, @field_data )";
+                mycommandF1.Prepare();
+                mycommandF1.Parameters.AddWithValue("@cid", 0);
+                mycommandF1.Parameters.AddWithValue("@fid", 0);
+                mycommandF1.Parameters.AddWithValue("@field", "");
+                mycommandF1.Parameters.AddWithValue("@ind1", "");
+                mycommandF1.Parameters.AddWithValue("@ind2", "");
+                mycommandF1.Parameters.AddWithValue("@subfield", "");
+                mycommandF1.Parameters.AddWithValue("@field_data", "");
+
+                SQLiteCommand mycommandF2 = gconn.CreateCommand();
+                mycommandF2.CommandText = "INSERT INTO T2xx ( cid, fid, field, ind1, ind2, subfield, field_data ) VALUES (@cid, @fid, @field,@ind1, @ind2, @subfield, @field_data )";
+                mycommandF2.Prepare();
+                mycommandF2.Parameters.AddWithValue("@cid", 0);
+                mycommandF2.Parameters.AddWithValue("@fid", 0);
+                mycommandF2.Parameters.AddWithValue("@field", "");
+                mycommandF2.Parameters.AddWithValue("@ind1", "");
+                mycommandF2.Parameters.AddWithValue("@ind2", "");
+                mycommandF2.Parameters.AddWithValue("@subfield", "");
+                mycommandF2.Parameters.AddWithValue("@field_data", "");
+
+                SQLiteCommand mycommandF3 = gconn.CreateCommand();
+                mycommandF3.CommandText = "INSERT INTO T3xx ( cid, fid, field, ind1, ind2, subfield, field_data ) VALUES (@cid, @fid, @field,@ind1, @ind2, @subfield, @field_data )";
+                mycommandF3.Prepare();
+                mycommandF3.Parameters.AddWithValue("@cid", 0);
+                mycommandF3.Parameters.AddWithValue("@fid", 0);
+                mycommandF3.Parameters.AddWithValue("@field", "");
+                mycommandF3.Parameters.AddWithValue("@ind1", "");
+                mycommandF3.Parameters.AddWithValue("@ind2", "");
+                mycommandF3.Parameters.AddWithValue("@subfield", "");
+                mycommandF3.Parameters.AddWithValue("@field_data", "");
+
+                SQLiteCommand mycommandF4 = gconn.CreateCommand();
+                mycommandF4.CommandText = "INSERT INTO T4xx ( cid, fid, field, ind1, ind2, subfield, field_data ) VALUES (@cid, @fid, @field,@ind1, @ind2, @subfield, @field_data )";
+                mycommandF4.Prepare();
+                mycommandF4.Parameters.AddWithValue("@cid", 0);
+                mycommandF4.Parameters.AddWithValue("@fid", 0);
+                mycommandF4.Parameters.AddWithValue("@field", "");
+                mycommandF4.Parameters.AddWithValue("@ind1", "");
+                mycommandF4.Parameters.AddWithValue("@ind2", "");
+                mycommandF4.Parameters.AddWithValue("@subfield", "");
+                mycommandF4.Parameters.AddWithValue("@field_data", "");
+
+                SQLiteCommand mycommandF5 = gconn.CreateCommand();
+                mycommandF5.CommandText = "INSERT INTO T5xx ( cid,fid,  field, ind1, ind2, subfield, field_data ) VALUES (@cid, @fid, @field,@ind1, @ind2, @subfield, @field_data )";
+                mycommandF5.Prepare();
+                mycommandF5.Parameters.AddWithValue("@cid", 0);
+                mycommandF5.Parameters.AddWithValue("@fid", 0);
+                mycommandF5.Parameters.AddWithValue("@field", "");
+                mycommandF5.Parameters.AddWithValue("@ind1", "");
+                mycommandF5.Parameters.AddWithValue("@ind2", "");
+                mycommandF5.Parameters.AddWithValue("@subfield", "");
+                mycommandF5.Parameters.AddWithValue("@field_data", "");
+
+                SQLiteCommand mycommandF6 = gconn.CreateCommand();
+                mycommandF6.CommandText = "INSERT INTO T6xx ( cid, fid, field, ind1, ind2, subfield, field_data ) VALUES (@cid, @fid, @field,@ind1, @ind2, @subfield, @field_data )";
+                mycommandF6.Prepare();
+                mycommandF6.Parameters.AddWithValue("@cid", 0);
+                mycommandF6.Parameters.AddWithValue("@fid", 0);
+                mycommandF6.Parameters.AddWithValue("@field", "");
+                mycommandF6.Parameters.AddWithValue("@ind1", "");
+                mycommandF6.Parameters.AddWithValue("@ind2", "");
+                mycommandF6.Parameters.AddWithValue("@subfield", "");
+                mycommandF6.Parameters.AddWithValue("@field_data", "");
+
+                SQLiteCommand mycommandF7 = gconn.CreateCommand();
+                mycommandF7.CommandText = "INSERT INTO T7xx ( cid,fid, field, ind1, ind2, subfield, field_data ) VALUES (@cid, @fid, @field,@ind1, @ind2, @subfield, @field_data )";
+                mycommandF7.Prepare();
+                mycommandF7.Parameters.AddWithValue("@cid", 0);
+                mycommandF7.Parameters.AddWithValue("@fid", 0);
+                mycommandF7.Parameters.AddWithValue("@field", "");
+                mycommandF7.Parameters.AddWithValue("@ind1", "");
+                mycommandF7.Parameters.AddWithValue("@ind2", "");
+                mycommandF7.Parameters.AddWithValue("@subfield", "");
+                mycommandF7.Parameters.AddWithValue("@field_data", "");
+
+                SQLiteCommand mycommandF8 = gconn.CreateCommand();
+                mycommandF8.CommandText = "INSERT INTO T8xx ( cid,fid, field, ind1, ind2, subfield, field_data ) VALUES (@cid, @fid, @field,@ind1, @ind2, @subfield, @field_data )";
+                mycommandF8.Prepare();
+                mycommandF8.Parameters.AddWithValue("@cid", 0);
+                mycommandF8.Parameters.AddWithValue("@fid", 0);
+                mycommandF8.Parameters.AddWithValue("@field", "");
+                mycommandF8.Parameters.AddWithValue("@ind1", "");
+                mycommandF8.Parameters.AddWithValue("@ind2", "");
+                mycommandF8.Parameters.AddWithValue("@subfield", "");
+                mycommandF8.Parameters.AddWithValue("@field_data", "");
+
+                SQLiteCommand mycommandF9 = gconn.CreateCommand();
+                mycommandF9.CommandText = "INSERT INTO T9xx ( cid,fid, field, ind1, ind2, subfield, field_data ) VALUES (@cid, @fid, @field,@ind1, @ind2, @subfield, @field_data )";
+                mycommandF9.Prepare();
+                mycommandF9.Parameters.AddWithValue("@cid", 0);
+                mycommandF9.Parameters.AddWithValue("@fid", 0);
+                mycommandF9.Parameters.AddWithValue("@field", "");
+                mycommandF9.Parameters.AddWithValue("@ind1", "");
+                mycommandF9.Parameters.AddWithValue("@ind2", "");
+                mycommandF9.Parameters.AddWithValue("@subfield", "");
+                mycommandF9.Parameters.AddWithValue("@field_data", "");
+
+                SQLiteCommand mainCommand0 = gconn.CreateCommand();
+                mainCommand0.CommandText = "INSERT INTO MARC_DB (title, marc) VALUES (@title, @marc)";
+                mainCommand0.Prepare();
+                mainCommand0.Parameters.AddWithValue("@title", "");
+                mainCommand0.Parameters.AddWithValue("@marc", "");
+
+                SQLiteCommand mainCommand = gconn.CreateCommand();
+                mainCommand.CommandText = "UPDATE MARC_DB SET title=@title, marc=@marc where id=@id";
+                mainCommand.Prepare();
+                mainCommand.Parameters.AddWithValue("@title", "");
+                mainCommand.Parameters.AddWithValue("@marc", "");
+                mainCommand.Parameters.AddWithValue("@id", 0);
+
+                parts = (rec + "\n").Split("\n".ToCharArray());
+                foreach (string part in parts)
                 {
-                    if (str.ToLower().StartsWith("=ldr"))     //======================================= is leader
+                    str = part;
+                    if (str.Trim().Length > 0)
                     {
-                        fid = 0;
-                        if (id == "")
+                        if (str.ToLower().StartsWith("=ldr"))     //======================================= is leader
                         {
-                            mainCommand0 = createControlCommand(mainCommand0, "MARC_DB", -1);
-                            mainCommand0.ExecuteNonQuery();
-                            mycommand.CommandText = "SELECT last_insert_rowid()";
-                            SQLiteDataReader data = mycommand.ExecuteReader();
-                            if (data.HasRows)
+                            fid = 0;
+                            if (id == "")
                             {
-                                data.Read();
-                                cid = Convert.ToInt32(data.GetValue(0).ToString());
-                            }
-                            data.Close();
+                                mainCommand0 = createControlCommand(mainCommand0, "MARC_DB", -1);
+                                mainCommand0.ExecuteNonQuery();
+                                mycommand.CommandText = "SELECT last_insert_rowid()";
+                                SQLiteDataReader data = mycommand.ExecuteReader();
+                                if (data.HasRows)
+                                {
+                                    data.Read();
+                                    cid = Convert.ToInt32(data.GetValue(0).ToString());
+                                }
+                                data.Close();
 
-                        }
-                        else
-                        {
-                            cid = Convert.ToInt32(id);
-                        }
-                        mycommandF0 = createFieldCommand(mycommandF0, "T0xx", cid, fid, "ldr", "", "", "", str.Substring(6));
-                        mycommandF0.ExecuteNonQuery();
-
-                    }
-                    else
-                    {
-                        fid = fid + 1;
-                        string field = string.Empty;
-                        if (str.StartsWith("=" + title_field.Substring(0, 3)))
-                        {
-                            if (str.IndexOf("$") > -1 && str.IndexOf("$") + 2 < str.Length)
-                            {
-                                title = str.Substring(str.IndexOf("$") + 2);
                             }
                             else
                             {
-                                title = str;
+                                cid = Convert.ToInt32(id);
                             }
-                        }
+                            mycommandF0 = createFieldCommand(mycommandF0, "T0xx", cid, fid, "ldr", "", "", "", str.Substring(6));
+                            mycommandF0.ExecuteNonQuery();
 
-                        if (str.Length > 4)
-                        {
-                            field = str.Substring(1, 3);
-                        }
-
-                        string table = "";
-                        string ind1 = "";
-                        string ind2 = "";
-                        SQLiteCommand currentCommand = gconn.CreateCommand();
-
-                        if (IsNumeric(field, "") && Convert.ToInt32(field) < 10)
-                        {
-                            ind1 = "";
-                            ind2 = "";
-                        }
-                        else if (str.Length > 8)
-                        {
-                            ind1 = str.Substring(6, 1);
-                            ind2 = str.Substring(7, 1);
-                        }
-                        switch (field.Substring(0, 1))
-                        {
-                            case "0":
-                                table = "T0xx";
-                                currentCommand = mycommandF0;
-                                break;
-                            case "1":
-                                table = "T1xx";
-                                currentCommand = mycommandF1;
-                                break;
-                            case "2":
-                                table = "T2xx";
-                                currentCommand = mycommandF2;
-                                break;
-                            case "3":
-                                table = "T3xx";
-                                currentCommand = mycommandF3;
-                                break;
-                            case "4":
-                                table = "T4xx";
-                                currentCommand = mycommandF4;
-                                break;
-                            case "5":
-                                table = "T5xx";
-                                currentCommand = mycommandF5;
-                                break;
-                            case "6":
-                                table = "T6xx";
-                                currentCommand = mycommandF6;
-                                break;
-                            case "7":
-                                table = "T7xx";
-                                currentCommand = mycommandF7;
-                                break;
-                            case "8":
-                                table = "T8xx";
-                                currentCommand = mycommandF8;
-                                break;
-                            default:
-                                table = "T9xx";
-                                currentCommand = mycommandF9;
-                                break;
-                        }
-
-                        if (str.IndexOf("$") > -1)
-                        {
-                            parts = str.Split("$".ToCharArray());
-                            for (int i = 1; i < parts.Length; i++)
-                            {
-                                if (parts[i].Length < 1)
-                                {
-                                    parts[i] = "$$";
-                                }
-                                currentCommand = createFieldCommand(currentCommand, table, cid, fid, field, ind1, ind2, parts[i].Substring(0, 1), parts[i].Substring(1));
-                                currentCommand.ExecuteNonQuery();
-                            }
                         }
                         else
                         {
-                            if (str.Length < 7)
+                            fid = fid + 1;
+                            string field = string.Empty;
+                            if (str.StartsWith("=" + title_field.Substring(0, 3)))
                             {
-                                str = "=EEE  Data Error";
+                                if (str.IndexOf("$") > -1 && str.IndexOf("$") + 2 < str.Length)
+                                {
+                                    title = str.Substring(str.IndexOf("$") + 2);
+                                }
+                                else
+                                {
+                                    title = str;
+                                }
                             }
-                            currentCommand = createFieldCommand(currentCommand, table, cid, fid, field, ind1, ind2, "", str.Substring(6));
-                            currentCommand.ExecuteNonQuery();
+
+                            if (str.Length > 4)
+                            {
+                                field = str.Substring(1, 3);
+                            }
+
+                            string table = "";
+                            string ind1 = "";
+                            string ind2 = "";
+                            SQLiteCommand currentCommand = gconn.CreateCommand();
+
+                            if (IsNumeric(field, "") && Convert.ToInt32(field) < 10)
+                            {
+                                ind1 = "";
+                                ind2 = "";
+                            }
+                            else if (str.Length > 8)
+                            {
+                                ind1 = str.Substring(6, 1);
+                                ind2 = str.Substring(7, 1);
+                            }
+                            switch (field.Substring(0, 1))
+                            {
+                                case "0":
+                                    table = "T0xx";
+                                    currentCommand = mycommandF0;
+                                    break;
+                                case "1":
+                                    table = "T1xx";
+                                    currentCommand = mycommandF1;
+                                    break;
+                                case "2":
+                                    table = "T2xx";
+                                    currentCommand = mycommandF2;
+                                    break;
+                                case "3":
+                                    table = "T3xx";
+                                    currentCommand = mycommandF3;
+                                    break;
+                                case "4":
+                                    table = "T4xx";
+                                    currentCommand = mycommandF4;
+                                    break;
+                                case "5":
+                                    table = "T5xx";
+                                    currentCommand = mycommandF5;
+                                    break;
+                                case "6":
+                                    table = "T6xx";
+                                    currentCommand = mycommandF6;
+                                    break;
+                                case "7":
+                                    table = "T7xx";
+                                    currentCommand = mycommandF7;
+                                    break;
+                                case "8":
+                                    table = "T8xx";
+                                    currentCommand = mycommandF8;
+                                    break;
+                                default:
+                                    table = "T9xx";
+                                    currentCommand = mycommandF9;
+                                    break;
+                            }
+
+                            if (str.IndexOf("$") > -1)
+                            {
+                                parts = str.Split("$".ToCharArray());
+                                for (int i = 1; i < parts.Length; i++)
+                                {
+                                    if (parts[i].Length < 1)
+                                    {
+                                        parts[i] = "$$";
+                                    }
+                                    currentCommand = createFieldCommand(currentCommand, table, cid, fid, field, ind1, ind2, parts[i].Substring(0, 1), parts[i].Substring(1));
+                                    currentCommand.ExecuteNonQuery();
+                                }
+                            }
+                            else
+                            {
+                                if (str.Length < 7)
+                                {
+                                    str = "=EEE  Data Error";
+                                }
+                                currentCommand = createFieldCommand(currentCommand, table, cid, fid, field, ind1, ind2, "", str.Substring(6));
+                                currentCommand.ExecuteNonQuery();
+
+                            }
+                        }
+                        raw = raw + str + "\n";
+                    }
+                    else
+                    {
+                        if (raw.Trim().Length > 0)
+                        {
+
+                            mainCommand = updateControlCommand(mainCommand, "MARC_DB", cid, title, raw);
+                            mainCommand.ExecuteNonQuery();
+
 
                         }
+                        raw = "";
                     }
-                    raw = raw + str + "\n";
                 }
-                else
-                {
-                    if (raw.Trim().Length > 0)
-                    {
 
-                        mainCommand = updateControlCommand(mainCommand, "MARC_DB", cid, title, raw);
-                        mainCommand.ExecuteNonQuery();
-
-
-                    }
-                    raw = "";
-                }
+                transaction.Commit();
             }
-
-            transaction.Commit();
+            catch
+            {
+                transaction.Rollback();
+                throw;
+            }
             gconn.Close();
         }
 
