@@ -145,8 +145,7 @@ namespace local_api
 
         public SQLiteConnection MakeConnection(String host)
         {
-            SQLiteConnection conn = new SQLiteConnection("uri=file:" + host);
-            return conn;
+            return new SQLiteConnection("uri=file:" + host);
         }
 
         public bool CreateDatabase(string host, string sql = "")
@@ -242,8 +241,7 @@ namespace local_api
             {
                 while (data.Read())
                 {
-                    string xmlmarc = "";
-                    xmlmarc = data.GetValue(0).ToString();
+                    string xmlmarc = data.GetValue(0).ToString();
                     xmlmarc = xmlmarc.TrimEnd("\n".ToCharArray());
                     xmlmarc = xmlmarc + "\n=901  \\$ame" + id;
                     xmlmarc = xmlmarc.Replace("\n", Environment.NewLine);
@@ -295,7 +293,6 @@ namespace local_api
                 }
                 command.Parameters.AddWithValue("@search", search);
                 SQLiteDataReader reader = command.ExecuteReader();
-                jresults = new ArrayList();
                 if (reader.HasRows)
                 {
                     while (reader.Read())
@@ -381,8 +378,7 @@ namespace local_api
                 this.gconn = MakeConnection(this.Database_Host);
             }
             gconn.Open();
-            SQLiteCommand cmd;
-            cmd = gconn.CreateCommand();
+            SQLiteCommand cmd = gconn.CreateCommand();
             cmd.Parameters.AddWithValue("@cid", Convert.ToInt64(id));
             cmd.CommandText = "delete from T0xx  where cid = @cid";
             cmd.ExecuteNonQuery();
@@ -421,8 +417,7 @@ namespace local_api
                 this.gconn = MakeConnection(this.Database_Host);
             }
             gconn.Open();
-            SQLiteTransaction transaction;
-            transaction = gconn.BeginTransaction();
+            SQLiteTransaction transaction = gconn.BeginTransaction();
             try
             {
                 SQLiteCommand mycommand = gconn.CreateCommand();
@@ -604,7 +599,7 @@ namespace local_api
                             string table = "";
                             string ind1 = "";
                             string ind2 = "";
-                            SQLiteCommand currentCommand = gconn.CreateCommand();
+                            SQLiteCommand currentCommand;
 
                             if (IsNumeric(field, "") && Convert.ToInt32(field) < 10)
                             {
