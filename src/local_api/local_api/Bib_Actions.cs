@@ -241,13 +241,13 @@ namespace local_api
             {
                 while (data.Read())
                 {
-                    string xmlmarc = data.GetValue(0).ToString();
-                    xmlmarc = xmlmarc.TrimEnd("\n".ToCharArray());
-                    xmlmarc = xmlmarc + "\n=901  \\$ame" + id;
-                    xmlmarc = xmlmarc.Replace("\n", Environment.NewLine);
+                    string marc = data.GetValue(0).ToString();
+                    marc = marc.TrimEnd("\n".ToCharArray());
+                    marc = marc + "\n=901  \\$ame" + id;
+                    marc = marc.Replace("\n", Environment.NewLine);
                     data.Close();
 
-                    return xmlmarc;
+                    return marc;
                 }
             }
 
@@ -298,10 +298,10 @@ namespace local_api
                     while (reader.Read())
                     {
                         this.pdebug_info = this.pdebug_info + reader.GetValue(0) + "\n";
-                        string xmlmarc = GetRecord(gconn, reader.GetValue(0).ToString());
-                        if (xmlmarc.Trim().Length > 0)
+                        string marc = GetRecord(gconn, reader.GetValue(0).ToString());
+                        if (marc.Trim().Length > 0)
                         {
-                            jresults.Add(xmlmarc);
+                            jresults.Add(marc);
                         }
                     }
                 }
@@ -531,18 +531,18 @@ namespace local_api
                 mycommandF9.Parameters.AddWithValue("@subfield", "");
                 mycommandF9.Parameters.AddWithValue("@field_data", "");
 
-                SQLiteCommand mainCommand0 = gconn.CreateCommand();
-                mainCommand0.CommandText = "INSERT INTO MARC_DB (title, marc) VALUES (@title, @marc)";
-                mainCommand0.Prepare();
-                mainCommand0.Parameters.AddWithValue("@title", "");
-                mainCommand0.Parameters.AddWithValue("@marc", "");
+                SQLiteCommand mainInsertCommand = gconn.CreateCommand();
+                mainInsertCommand.CommandText = "INSERT INTO MARC_DB (title, marc) VALUES (@title, @marc)";
+                mainInsertCommand.Prepare();
+                mainInsertCommand.Parameters.AddWithValue("@title", "");
+                mainInsertCommand.Parameters.AddWithValue("@marc", "");
 
-                SQLiteCommand mainCommand = gconn.CreateCommand();
-                mainCommand.CommandText = "UPDATE MARC_DB SET title=@title, marc=@marc where id=@id";
-                mainCommand.Prepare();
-                mainCommand.Parameters.AddWithValue("@title", "");
-                mainCommand.Parameters.AddWithValue("@marc", "");
-                mainCommand.Parameters.AddWithValue("@id", 0);
+                SQLiteCommand mainUpdateCommand = gconn.CreateCommand();
+                mainUpdateCommand.CommandText = "UPDATE MARC_DB SET title=@title, marc=@marc where id=@id";
+                mainUpdateCommand.Prepare();
+                mainUpdateCommand.Parameters.AddWithValue("@title", "");
+                mainUpdateCommand.Parameters.AddWithValue("@marc", "");
+                mainUpdateCommand.Parameters.AddWithValue("@id", 0);
 
                 parts = (rec + "\n").Split("\n".ToCharArray());
                 foreach (string part in parts)
@@ -555,8 +555,8 @@ namespace local_api
                             fid = 0;
                             if (id == "")
                             {
-                                mainCommand0 = createControlCommand(mainCommand0, "MARC_DB", -1);
-                                mainCommand0.ExecuteNonQuery();
+                                mainInsertCommand = createControlCommand(mainInsertCommand, "MARC_DB", -1);
+                                mainInsertCommand.ExecuteNonQuery();
                                 mycommand.CommandText = "SELECT last_insert_rowid()";
                                 SQLiteDataReader data = mycommand.ExecuteReader();
                                 if (data.HasRows)
@@ -686,8 +686,8 @@ namespace local_api
                         if (raw.Trim().Length > 0)
                         {
 
-                            mainCommand = updateControlCommand(mainCommand, "MARC_DB", cid, title, raw);
-                            mainCommand.ExecuteNonQuery();
+                            mainUpdateCommand = updateControlCommand(mainUpdateCommand, "MARC_DB", cid, title, raw);
+                            mainUpdateCommand.ExecuteNonQuery();
 
 
                         }
